@@ -100,7 +100,7 @@ public class Plugin : BaseUnityPlugin
 [HarmonyPatch(typeof(Attack), "Start")]
 internal static class SpawnFromHand
 {
-    [HarmonyPriority(200)]
+    [HarmonyPriority(Priority.Low)]
     private static void Prefix(Attack __instance, Humanoid character, ItemDrop.ItemData weapon)
     {
         if (!Plugin.Enabled.Value || !Plugin.SpawnFromHand.Value) return;
